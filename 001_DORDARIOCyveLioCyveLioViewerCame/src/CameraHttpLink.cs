@@ -97,7 +97,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             if (!usewifidetailsetting)
             {
                 usebonjour = usestationmode;
-                hostname = "192.168.0.1";
+                hostname = AppSettings.Default.CameraAccessPointAddress;
             }
             // -1 disables deletion. Otherwise the configured number of days is used, where 0 means
             // delete after every check.

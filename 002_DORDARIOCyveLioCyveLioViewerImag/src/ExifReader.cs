@@ -20,7 +20,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
 
         private System.Text.Encoding enc = System.Text.Encoding.ASCII;
 
-        private const string MAKER = "DORDARIO COMPUTER CO.,LTD.";
+        internal const string MAKER = "DORDARIO COMPUTER CO.,LTD.";
 
         public string ReadModel(string filepath)
         {

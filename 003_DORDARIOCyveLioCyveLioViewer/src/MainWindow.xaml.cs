@@ -2,9 +2,7 @@ using Microsoft.Win32;
 using DORDARIO.CyveLio.CyveLioViewer.Models;
 using System.Windows;
 using System.Windows.Controls;
-using PictureWindow;
 using System.Windows.Media.Animation;
-using DORDARIO.CyveLio.CyveLioViewer.Models.LinqDBAccess;
 
 namespace DORDARIO.CyveLio.CyveLioViewer
 {
