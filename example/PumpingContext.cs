@@ -25,7 +25,14 @@ namespace Example
             thread.Start();
         }
 
-        public override void Post(SendOrPostCallback d, object state) => queue.Add(new KeyValuePair<SendOrPostCallback, object>(d, state));
+        /// <summary>
+        /// Queues d; once the context has ended, what is posted is dropped, as on a closed UI thread.
+        /// </summary>
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { queue.Add(new KeyValuePair<SendOrPostCallback, object>(d, state)); }
+            catch (InvalidOperationException) { }
+        }
 
         /// <summary>
         /// Runs f on this context. Its result is handed on after what f posted before it ended.

@@ -58,7 +58,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             {
                 while (true)
                 {
-                    var r = await m_uc.ReceiveAsync();
+                    var r = await m_uc.ReceiveAsync().ConfigureAwait(false);
                     // Frames from other senders and short frames are dropped.
                     if (m_host != null && !m_host.Equals(r.RemoteEndPoint.Address)) continue;
                     var b = r.Buffer;
