@@ -28,18 +28,25 @@ namespace CyveLioViewer.Tests
 
     public class ExifUtilsTests
     {
-        [Fact]
-        public void GetExifInfo_ReadsJpegTagsAndSize_AndMovDate()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GetExifInfo_ReadsJpegTagsAndSizeInEitherByteOrder(bool littleEndian)
         {
             var taken = new DateTime(2026, 5, 6, 7, 8, 9);
-            var info = ExifUtils.GetExifInfo(TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", taken, 64, 48), ".JPG");
+            var info = ExifUtils.GetExifInfo(TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", taken, 64, 48, littleEndian), ".JPG");
             Assert.True(info.IsJpeg);
             Assert.True(info.IsDordario);
             Assert.Equal("DZ-S50", info.Model);
             Assert.Equal(taken, info.DateTimeOriginal);
             Assert.Equal(new System.Drawing.Size(64, 48), info.ImageSize);
             Assert.Null(info.DoctorID);
+        }
 
+        [Fact]
+        public void GetExifInfo_ReadsTheMovieDate()
+        {
+            var taken = new DateTime(2026, 5, 6, 7, 8, 9);
             var mov = ExifUtils.GetExifInfo(TestFiles.Mov("DZ-S50", taken), ".MOV");
             Assert.True(mov.IsMov);
             Assert.False(mov.IsJpeg);

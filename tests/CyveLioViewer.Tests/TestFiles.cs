@@ -8,20 +8,20 @@ using System.Text;
 namespace CyveLioViewer.Tests
 {
     /// <summary>
-    /// Pictures and movies the tests make: a JPEG with an EXIF APP1 segment right after SOI (big
-    /// endian, Make, Model, DateTimeOriginal) and a QuickTime movie with mvhd and the maker box.
+    /// Pictures and movies the tests make: a JPEG with an EXIF APP1 segment right after SOI (Make,
+    /// Model, DateTimeOriginal; big endian unless asked) and a QuickTime movie with mvhd and the maker box.
     /// </summary>
     public static class TestFiles
     {
         public const string Maker = "DORDARIO COMPUTER CO.,LTD.";
 
-        public static byte[] Jpeg(string make, string model, DateTime taken, int width = 40, int height = 30, Color? color = null)
+        public static byte[] Jpeg(string make, string model, DateTime taken, int width = 40, int height = 30, bool littleEndian = false)
         {
             byte[] plain;
             using (var bmp = new Bitmap(width, height))
             using (var ms = new MemoryStream())
             {
-                using (var g = Graphics.FromImage(bmp)) g.Clear(color ?? Color.CadetBlue);
+                using (var g = Graphics.FromImage(bmp)) g.Clear(Color.CadetBlue);
                 bmp.Save(ms, ImageFormat.Jpeg);
                 plain = ms.ToArray();
             }
@@ -29,8 +29,8 @@ namespace CyveLioViewer.Tests
             var strings = new[] { make + "\0", model + "\0", taken.ToString("yyyy:MM:dd HH:mm:ss") + "\0" };
             int ifd0 = 8, exif = ifd0 + 2 + 3 * 12 + 4, data = exif + 2 + 12 + 4;
             var tiff = new MemoryStream();
-            Action<int, int> put = (v, n) => { for (var i = n - 1; i >= 0; i--) tiff.WriteByte((byte)(v >> (8 * i))); };
-            tiff.Write(new byte[] { 0x4D, 0x4D, 0x00, 0x2A }, 0, 4); put(ifd0, 4);
+            Action<int, int> put = (v, n) => { for (var i = 0; i < n; i++) tiff.WriteByte((byte)(v >> (8 * (littleEndian ? i : n - 1 - i)))); };
+            tiff.Write(littleEndian ? new byte[] { 0x49, 0x49 } : new byte[] { 0x4D, 0x4D }, 0, 2); put(0x2A, 2); put(ifd0, 4);
             put(3, 2);
             put(0x010F, 2); put(2, 2); put(strings[0].Length, 4); put(data, 4);
             put(0x0110, 2); put(2, 2); put(strings[1].Length, 4); put(data + strings[0].Length, 4);
