@@ -123,16 +123,29 @@ namespace CyveLioViewer.Tests
         }
 
         [Fact]
-        public async Task Station_DownloadsFromEveryDiscoveredCamera_CancelEnds()
+        public async Task Station_DownloadsFromEveryDiscoveredOrListedCamera_CancelEnds()
         {
-            StartCamera("127.0.0.2", "dordario-002", Card(Jpg("A.JPG", Day)));
-            StartCamera("127.0.0.3", "dordario-003", Card(Jpg("B.JPG", Day, 1)));
-            UserSettings.Default.CameraUseStationMode = true;
+            var card2 = Card(Jpg("A.JPG", Day));
+            var card3 = Card(Jpg("B.JPG", Day, 1));
+            StartCamera("127.0.0.2", "dordario-002", card2);
+            StartCamera("127.0.0.3", "dordario-003", card3);
+            var us = UserSettings.Default;
+            us.CameraUseStationMode = true;
             var link = NewLink();
             var run = Context.Run(link.GetImagesFromCameraAuto);
             await Until(() => Registered().Count == 2);
             Assert.Equal(new[] { "/DCIM/A.JPG", "/DCIM/B.JPG" }, Registered());
+            Context.Post(_ => link.CancelGetImageFromCameraAuto(), null);
+            Assert.Equal(CBStatus.CANCELED, await run);
 
+            // With detail settings the cameras come from the Bonjour name list instead.
+            AddFile(card2, "C.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day, 42, 30), Day);
+            AddFile(card3, "D.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day, 43, 30), Day);
+            us.CameraUseWifiDetailSetting = us.CameraUseBonjour = true;
+            us.CameraBonjourHostNameList = new List<string>() { "dordario-002", "dordario-003" };
+            link = NewLink();
+            run = Context.Run(link.GetImagesFromCameraAuto);
+            await Until(() => Registered().Count == 4);
             Context.Post(_ => link.CancelGetImageFromCameraAuto(), null);
             Assert.Equal(CBStatus.CANCELED, await run);
         }
