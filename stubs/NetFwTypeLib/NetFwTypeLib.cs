@@ -1,7 +1,10 @@
-// Stand-in for the Windows Firewall COM type library (NetFwTypeLib, hnetcfg.dll): only the
-// interfaces and enums WindowsFirewallClass calls. It holds no firewall; the objects behind these
-// interfaces come from Windows by ProgID, which Mono can't activate.
+// Stand-in for the Windows Firewall COM type library (NetFwTypeLib, hnetcfg.dll): its COM
+// interfaces and enums, with only the members WindowsFirewallClass calls. It holds no firewall:
+// Windows supplies the objects behind these interfaces by ProgID, and calls reach them through
+// IDispatch by member name. Mono can't activate COM classes, so here no rule is ever found.
 using System.Collections;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.CustomMarshalers;
 
 namespace NetFwTypeLib
 {
@@ -24,6 +27,7 @@ namespace NetFwTypeLib
         NET_FW_ACTION_ALLOW = 1
     }
 
+    [ComImport, Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwRule
     {
         string Name { get; set; }
@@ -34,13 +38,20 @@ namespace NetFwTypeLib
         bool Enabled { get; set; }
     }
 
+    [ComImport, Guid("9C4C6277-5027-441E-AFAE-CA1F542DA009"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwRules : IEnumerable
     {
         void Add(INetFwRule rule);
         void Remove(string name);
         INetFwRule Item(string name);
+
+        // _NewEnum: the collection's IEnumVARIANT, seen as an IEnumerator.
+        [DispId(-4)]
+        [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(EnumeratorToEnumVariantMarshaler))]
+        new IEnumerator GetEnumerator();
     }
 
+    [ComImport, Guid("98325047-C671-4174-8D81-DEFCD3F03186"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwPolicy2
     {
         INetFwRules Rules { get; }
