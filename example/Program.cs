@@ -1,8 +1,10 @@
 // Example: the caller of the camera link. The viewer's body, which calls CameraHttpLink, is not
 // part of this code; this console program does that caller's part on a pumped single-threaded
-// context and prints each notification. Settings come from Example.exe.config.
-// Usage: Example.exe download | auto | settime
+// context and prints each notification. Settings come from Example.exe.config; the word `station`
+// sets the user setting CameraUseStationMode in memory, as the viewer's settings screen would.
+// Usage: Example.exe download | auto | settime [station]
 using System;
+using DORDARIO.CyveLio.CyveLioViewer;
 using DORDARIO.CyveLio.CyveLioViewer.CameraLink;
 
 namespace Example
@@ -12,6 +14,7 @@ namespace Example
         public static int Main(string[] args)
         {
             var command = args.Length > 0 ? args[0] : "download";
+            UserSettings.Default.CameraUseStationMode = args.Length > 1 && args[1] == "station";
             using (var context = new PumpingContext())
             {
                 var link = new CameraHttpLink(context);
@@ -37,7 +40,7 @@ namespace Example
                         return 0;
                 }
             }
-            Console.WriteLine("usage: Example.exe download | auto | settime");
+            Console.WriteLine("usage: Example.exe download | auto | settime [station]");
             return 2;
         }
     }
