@@ -233,6 +233,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             }
             else dst_host = hostname;
             hc.HostName = dst_host;
+            ReleaseUc();
             uc = new UdpClass(dst_host, udp_cb);
             // The local UDP port is sent with the session open request, so status frames come back
             // to this UdpClass. The open request is given 3000 ms.
@@ -381,11 +382,10 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             if (status == CBInfo.CBStatus.CONTINUE) status = await DoDownload();
             await DoSessionClose();
             // A successful run is DONE when at least one new image was registered, and NODATA
-            // otherwise. A failure is reported as CANCELED only if the HTTP client records a
-            // cancel.
+            // otherwise. A failure is reported as CANCELED only if the user cancelled.
             if (status == CBInfo.CBStatus.CONTINUE)
                 status = num_dl > 0 ? CBInfo.CBStatus.DONE : CBInfo.CBStatus.NODATA;
-            else if (hc != null && hc.IsCanceled)
+            else if (tcs_cancel.Task.IsCompleted)
                 status = CBInfo.CBStatus.CANCELED;
             ReleaseHttpClient();
 
@@ -465,6 +465,8 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             DoNotifyCB(CBInfo.CBStatus.INITIAL);
             tcs = new TaskCompletionSource<tcsresult>();    // UdpClass用
             tcs_cancel = new TaskCompletionSource<tcsresult>(); // WaitTcpTask用
+            // A per-camera instance disconnected before this point is cancelled at once.
+            if (c_canceled) tcs_cancel.TrySetResult(tcsresult.cancel);
 
             GetHttpClient();
             GetUserSettings();
@@ -578,7 +580,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             else
             {
                 if (hc != null) hc.Cancel();
-                tcs_cancel.TrySetResult(tcsresult.cancel);
+                tcs_cancel?.TrySetResult(tcsresult.cancel);
             }
         }
 
@@ -680,7 +682,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
             if (status == CBInfo.CBStatus.CONTINUE) status = await DoTimeSync();
             await DoSessionClose();
             bool ret = status == CBInfo.CBStatus.DONE;
-            if (!ret && hc != null && hc.IsCanceled) status = CBInfo.CBStatus.CANCELED;
+            if (!ret && tcs_cancel.Task.IsCompleted) status = CBInfo.CBStatus.CANCELED;
             ReleaseHttpClient();
 
             DoNotifyCB(status);
@@ -768,7 +770,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
                     NotifyStatus();
                     break;
                 default:
-                    DoNotifyCB(d.status);
+                    DoNotifyCB(d.status, d.dl_total, d.dl_progress);
                     break;
             }
         }

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using DORDARIO.CyveLio.CyveLioViewer;
 using Xunit;
@@ -109,13 +112,28 @@ namespace CyveLioViewer.Tests
         public async Task AccessPoint_DownloadsAtConnectAndOnEachNewFile_CancelEnds()
         {
             var card = Card(Jpg("CIMG0001.JPG", Day));
-            StartCamera("127.0.0.1", "dordario-001", card);
+            var display = new List<string>();
+            var camera = StartCamera("127.0.0.1", "dordario-001", card, display);
             var link = NewLink();
             var run = Context.Run(link.GetImagesFromCameraAuto);
             await Until(() => Registered().Count == 1);
 
             AddFile(card, "CIMG0002.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day.AddHours(1), 41, 30), Day.AddHours(1));
             await Until(() => Registered().Count == 2);
+
+            // The camera goes away and comes back: the link reconnects, and the first session's
+            // UDP port is given up.
+            var port = int.Parse(display.First(d => d.StartsWith("session opened")).Split(' ').Last());
+            camera.Dispose();
+            await Until(() => { lock (Notices) return Notices.Contains(CBStatus.CLOSING); });
+            var display2 = new List<string>();
+            StartCamera("127.0.0.1", "dordario-001", card, display2);
+            await Until(() => display2.Count > 0);
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                s.Bind(new IPEndPoint(IPAddress.Any, port));
+            }
 
             Context.Post(_ => link.CancelGetImageFromCameraAuto(), null);
             Assert.Equal(CBStatus.CANCELED, await run);
@@ -147,6 +165,16 @@ namespace CyveLioViewer.Tests
             run = Context.Run(link.GetImagesFromCameraAuto);
             await Until(() => Registered().Count == 4);
             Context.Post(_ => link.CancelGetImageFromCameraAuto(), null);
+            Assert.Equal(CBStatus.CANCELED, await run);
+
+            // A cancel handled right after the listed cameras are added, before their tasks begin.
+            us.CameraBonjourHostNameList = Enumerable.Range(100, 16).Select(i => "dordario-" + i).ToList();
+            link = NewLink();
+            run = Context.Run(link.GetImagesFromCameraAuto);
+            Context.Post(_ => Thread.Sleep(1000), null);
+            await Task.Delay(500);
+            Context.Post(_ => link.CancelGetImageFromCameraAuto(), null);
+            await Until(() => run.IsCompleted);
             Assert.Equal(CBStatus.CANCELED, await run);
         }
     }
