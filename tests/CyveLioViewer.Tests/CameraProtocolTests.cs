@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DORDARIO.CyveLio.CyveLioViewer.CameraLink;
 using DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA;
@@ -74,6 +77,59 @@ namespace CyveLioViewer.Tests
 
             Assert.Null(await hc.GetFileAsync("/DCIM/MISSING.JPG"));
             Assert.Equal("OperationFailed_FileNotFound", hc.LastError);
+        }
+
+        [Fact]
+        public async Task HttpClass_AnswersADigestChallenge()
+        {
+            Func<string, string> md5 = s => BitConverter.ToString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(s))).Replace("-", "").ToLower();
+            var path = "/dordario_dc.cgi?cmd=CheckConnection";
+            var expected = md5(md5("user:camera:secret") + ":n0nce:00000001:c1:auth:" + md5("GET:" + path));
+            var ok = "<ccma><output><result>OK</result><operation name=\"CheckConnection\" /></output></ccma>";
+            var port = Serve(head => head.Contains("response=\"" + expected + "\"")
+                ? Reply("200 OK", "application/xml", ok, ok.Length)
+                : "HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Digest realm=\"camera\", nonce=\"n0nce\", qop=\"auth\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+            var hc = new HttpClass("127.0.0.1:" + port) { UseAuthentication = true, UserName = "user", Password = "secret", CNonce = "c1" };
+            Assert.True(await hc.CheckConnectionAsync());
+        }
+
+        [Fact]
+        public async Task HttpClass_CancelDuringAFileBody_IsACancel()
+        {
+            // The file's head and first bytes arrive while the viewer's thread is busy; the user
+            // cancels then, before the body is read on.
+            var hc = new HttpClass("127.0.0.1:" + Serve(head => { Thread.Sleep(300); return Reply("200 OK", "image/jpeg", "0123456789", 100000); }));
+            var get = Context.Run(() => hc.GetFileAsync("/DCIM/A.JPG"));
+            Context.Post(_ => { Thread.Sleep(1000); hc.Cancel(); }, null);
+            Assert.Null(await get);
+            Assert.Equal("CanceledByUser", hc.LastError);
+            Assert.False(hc.IsFatalError);
+        }
+
+        private static string Reply(string status, string type, string body, int length) =>
+            string.Format("HTTP/1.1 {0}\r\nContent-Type: {1}\r\nContent-Length: {2}\r\n\r\n{3}", status, type, length, body);
+
+        /// <summary>
+        /// A server on a free local port that writes answer(request head) on each connection and
+        /// leaves it open.
+        /// </summary>
+        private static int Serve(Func<string, string> answer)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var stream = (await listener.AcceptTcpClientAsync()).GetStream();
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    var head = "";
+                    for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine()) head += line + "\n";
+                    var reply = Encoding.ASCII.GetBytes(answer(head));
+                    stream.Write(reply, 0, reply.Length);
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         [Fact]

@@ -33,8 +33,8 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
         private string m_password = null;
         private string m_nonce = null;
         /// <summary>
-        /// Nonce count stays at 1 and the nonce and realm are never set here, so every Digest
-        /// header carries the same nc.
+        /// Nonce count stays at 1; the realm and nonce come from the camera's Digest challenge, so
+        /// every Digest header carries the same nc.
         /// </summary>
         private int m_nc = 1;
         private string m_cnonce = null;
@@ -180,6 +180,17 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                     using (CancellationTokenSource linked_cts = CancellationTokenSource.CreateLinkedTokenSource(m_cts.Token, cts_timeout.Token))
                     {
                         hrm = await m_hc.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, linked_cts.Token);
+                        // A Digest challenge gives the realm and nonce; the request is then sent once
+                        // more with them.
+                        var challenge = hrm.Headers.WwwAuthenticate.FirstOrDefault(h => string.Equals(h.Scheme, "Digest", StringComparison.OrdinalIgnoreCase));
+                        if (m_useauth && hrm.StatusCode == System.Net.HttpStatusCode.Unauthorized && challenge != null)
+                        {
+                            m_realm = GetAuthHederValue(challenge.Parameter, "realm");
+                            m_nonce = GetAuthHederValue(challenge.Parameter, "nonce");
+                            hrm.Dispose();
+                            m_hc.DefaultRequestHeaders.Authorization = MakeAuthHeader(uri);
+                            hrm = await m_hc.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, linked_cts.Token);
+                        }
                     }
 
                     m_lasterror = hrm.StatusCode.ToString();
@@ -217,8 +228,9 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                         }
                         return true;
                     }
+                    hrm.Dispose();
                 }
-                catch (TaskCanceledException) when (m_cts.IsCancellationRequested)
+                catch (OperationCanceledException) when (m_cts.IsCancellationRequested)
                 {
                     m_lasterror = "CanceledByUser";
                 }
@@ -349,16 +361,16 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             return resp.Result == "OK" ? resp.GetValue() : null;
         }
 
-        public Task<string> DispPinReqAsync(string friendlyname) => GetValueAsync("DispPinReq", friendlyname);
+        public Task<string> DispPinReqAsync(string friendlyname) => GetValueAsync("DispPinReq", Uri.EscapeDataString(friendlyname));
 
         public async Task<bool> RegistReqAsync(string friendlyname, string seed, string pin, string uuid)
         {
             //1.2 ConnectingCameras  ClientHash=MD5("認証シード値:PIN番号:UUID")
             string hash_client = CalcMd5(string.Join(":", new string[] { seed, pin, uuid }));
 
-            // Fields are joined by '+', so a friendly name with '+' or '&' changes how the query
-            // is split.
-            string arg = string.Join("+", new string[] { hash_client, uuid, friendlyname });  //friendlyname ※PC内でユニークな表記
+            // Fields are joined by '+'; the friendly name is escaped, so its own '+', '&' or '#'
+            // stays in it.
+            string arg = string.Join("+", new string[] { hash_client, uuid, Uri.EscapeDataString(friendlyname) });  //friendlyname ※PC内でユニークな表記
             return await SendCommandAsync("RegistReq", arg);
         }
 
@@ -494,6 +506,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                         break;
                     default:
                         m_lasterror = "InvalidMediaType";
+                        deltetempfile();
                         break;
                 }
             }
@@ -576,7 +589,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
 
                         // A parse is valid only when operation and result are present; otherwise
                         // the state is reset to an empty object.
-                        if (Operation != null && Result != null) return true;
+                        if (m_ccma.output.operation.name != null && m_ccma.output.result != null) return true;
                     }
                     catch { }
                     m_ccma = new ResponseXml.XmlObject.ccma();
