@@ -91,8 +91,8 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
 
             try
             {
-                var p = Process.Start(sinfo);
-                p.WaitForExit();
+                using (var p = Process.Start(sinfo))
+                    p.WaitForExit();
             }
             catch { }
             return CheckFirewall() ? true : false;

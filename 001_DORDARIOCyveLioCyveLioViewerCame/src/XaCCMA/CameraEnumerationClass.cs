@@ -80,10 +80,10 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                     // with the sockets for the other interfaces.
                     uc.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     uc.MulticastLoopback = false;
-                    uc.JoinMulticastGroup(mcastip, localip);
-                    // Bound to any address on the mDNS port; the join above chose the interface
-                    // for multicast traffic.
+                    // Bound to any address on the mDNS port first; the join then chooses the
+                    // interface for multicast traffic.
                     uc.Client.Bind(remoteep);
+                    uc.JoinMulticastGroup(mcastip, localip);
 
                     while (true)
                     {
