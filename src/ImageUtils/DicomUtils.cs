@@ -212,7 +212,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
             // DICOM内で使用できない文字列を使わない
             // → 動画を除く「患者ID」は「\」、「姓」「名」（日本語の場合「姓カナ」「名カナ」）は
             //    「=」「^」「\」の使用禁止
-            Func<string, string, bool> cc = (string a, string b) =>
+            Func<string, string, bool> containsNone = (string a, string b) =>
             {
                 // Null or empty values pass, so missing name parts never block registration.
                 if (string.IsNullOrEmpty(a)) return true;
@@ -224,15 +224,15 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
             };
             // The patient ID is checked only for the backslash. The name parts are also checked
             // for ^ and =, which CreateDicomData uses as separators.
-            if (!cc(info.PatientCode, @"\")) return false;
-            var safe = @"\^=";
-            if (!cc(info.FamilyName, safe)) return false;
-            if (!cc(info.FirstName, safe)) return false;
+            if (!containsNone(info.PatientCode, @"\")) return false;
+            var forbidden = @"\^=";
+            if (!containsNone(info.FamilyName, forbidden)) return false;
+            if (!containsNone(info.FirstName, forbidden)) return false;
             // Kana is checked only in ja-JP, matching the case where CreateDicomData writes it.
             if (TextResources.Culture.Name == "ja-JP")
             {
-                if (!cc(info.FamilyNameKana, safe)) return false;
-                if (!cc(info.FirstNameKana, safe)) return false;
+                if (!containsNone(info.FamilyNameKana, forbidden)) return false;
+                if (!containsNone(info.FirstNameKana, forbidden)) return false;
             }
 
             return true;

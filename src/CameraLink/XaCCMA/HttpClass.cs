@@ -113,7 +113,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             tempfile = Path.Combine(dir, Path.GetRandomFileName());
         }
 
-        private void deltetempfile()
+        private void deletetempfile()
         {
             try
             {
@@ -136,7 +136,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             }
             finally
             {
-                deltetempfile();
+                deletetempfile();
             }
         }
 
@@ -152,7 +152,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             }
             finally
             {
-                deltetempfile();
+                deletetempfile();
             }
         }
         #endregion
@@ -185,8 +185,8 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                         var challenge = hrm.Headers.WwwAuthenticate.FirstOrDefault(h => string.Equals(h.Scheme, "Digest", StringComparison.OrdinalIgnoreCase));
                         if (m_useauth && hrm.StatusCode == System.Net.HttpStatusCode.Unauthorized && challenge != null)
                         {
-                            m_realm = GetAuthHederValue(challenge.Parameter, "realm");
-                            m_nonce = GetAuthHederValue(challenge.Parameter, "nonce");
+                            m_realm = GetAuthHeaderValue(challenge.Parameter, "realm");
+                            m_nonce = GetAuthHeaderValue(challenge.Parameter, "nonce");
                             hrm.Dispose();
                             m_hc.DefaultRequestHeaders.Authorization = MakeAuthHeader(uri);
                             hrm = await m_hc.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, linked_cts.Token);
@@ -246,7 +246,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                 }
                 // Every failure path, including a non-success status, ends here with the partial
                 // file deleted.
-                deltetempfile();
+                deletetempfile();
                 return false;
             }
         }
@@ -302,7 +302,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             }
         }
 
-        private string GetAuthHederValue(string header, string name)
+        private string GetAuthHeaderValue(string header, string name)
         {
             var regex = new Regex(string.Format("{0}=\"([^\"]*)\"", name));
             // The leading space lets a match at the very start of the header work like the others;
@@ -506,7 +506,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                         break;
                     default:
                         m_lasterror = "InvalidMediaType";
-                        deltetempfile();
+                        deletetempfile();
                         break;
                 }
             }
@@ -600,11 +600,11 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
             /// <summary>
             /// Missing strings read as "Null" so string comparisons never hit null.
             /// </summary>
-            private string _s(string s) { return s != null ? s : "Null"; }
+            private string TextOrNull(string s) { return s != null ? s : "Null"; }
 
-            public string Operation => _s(m_ccma.output.operation.name);
-            public string Result => _s(m_ccma.output.result);
-            public string Reason => _s(GetValue("Reason"));
+            public string Operation => TextOrNull(m_ccma.output.operation.name);
+            public string Result => TextOrNull(m_ccma.output.result);
+            public string Reason => TextOrNull(GetValue("Reason"));
 
             public string[] GetArguments()
             {
