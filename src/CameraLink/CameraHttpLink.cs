@@ -265,7 +265,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
                 // not checked; isconnected is cleared whether or not the close succeeded.
                 hc.CancelPendingRequests();
                 hc.IsCanceled = false;
-                var t = await WaitHttpTask(hc.SessionCloseAsync(false), 3000);
+                await WaitHttpTask(hc.SessionCloseAsync(false), 3000);
                 isconnected = false;
             }
             return CBInfo.CBStatus.CONTINUE;
@@ -487,10 +487,9 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
                     }
                     else
                     {
-                        var t_result = tcsresult.init;
                         using (var cts = new CancellationTokenSource())
                         {
-                            try { t_result = (await Task.WhenAny(tcs_cancel.Task, WaitTimer(5000, cts.Token))).Result; } catch { }
+                            try { await Task.WhenAny(tcs_cancel.Task, WaitTimer(5000, cts.Token)); } catch { }
                             try { cts.Cancel(); } catch { }
                         }
                     }
@@ -637,15 +636,11 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
         {
             var t_wait = Task.Delay(timeout);
             Task t_result = null;
-            using (var cts = new CancellationTokenSource())
-            {
-                try { t_result = await Task.WhenAny(task, t_wait); } catch { }
-                try { cts.Cancel(); } catch { }
-            }
+            try { t_result = await Task.WhenAny(task, t_wait); } catch { }
             if (t_result.Equals(task))
             {
                 var ret = new WaitHttpTaskResultClass();
-                ret.Result = (t_result as Task<bool>).Result;
+                ret.Result = task.Result;
                 // Only the part of LastError before the first '_' is returned, matching the
                 // "OperationFailed" and "NotExecuted" checks made by the callers.
                 var lasterror = (hc.LastError ?? "").Split('_');

@@ -95,7 +95,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
                     p.WaitForExit();
             }
             catch { }
-            return CheckFirewall() ? true : false;
+            return CheckFirewall();
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
                     BUF[4] = 0x00;
                     BUF[5] = 0x00;
 
-                    for (var i = 0; i < 16; i++)
+                    for (var i = 0; i < HEADER.Length; i++)
                     {
                         if (BUF[i] != HEADER[i]) return "";
                     }
@@ -159,7 +159,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
                     // The first 20 bytes are read as the leading box, and only its first 12 are
                     // compared.
                     fs.Read(BUF, 0, 20);
-                    for (var i = 0; i < 12; i++)
+                    for (var i = 0; i < HEADER_MOV.Length; i++)
                     {
                         if (BUF[i] != HEADER_MOV[i]) return "";
                     }
@@ -194,7 +194,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.ImageUtils
                     if (left < 44) return "";
                     fs.Read(BUF, 0, 44);
                     if ((uint)((BUF[0] << 24) | (BUF[1] << 16) | (BUF[2] << 8) | (BUF[3])) < 44) return "";
-                    for (var i = 0; i < 25; i++)
+                    for (var i = 0; i < MAKER_MOV.Length; i++)
                     {
                         if (BUF[i + 4] != MAKER_MOV[i]) return "";
                     }

@@ -57,7 +57,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                 tasks.Add(SearchCamera(localip));
             }
 
-            bool[] ret = await Task.WhenAll(tasks);
+            await Task.WhenAll(tasks);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink.XaCCMA
                 if (buffer is null || buffer.Length < offset_rdata) return null;
 
                 //先頭が mDNS(QR=1, OPCODE=0, AA=1) + Question=0である事
-                if (!buffer.Skip(0).Take(check1_mask.Length).Select((b, i) => (byte)(b & check1_mask[i])).SequenceEqual(check1_data)) return null;
+                if (!buffer.Skip(offset_check1).Take(check1_mask.Length).Select((b, i) => (byte)(b & check1_mask[i])).SequenceEqual(check1_data)) return null;
 
                 //RRを含む事
                 if (BitConverter.ToInt16(buffer, offset_qdcount) == 0) return null;
