@@ -663,7 +663,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
         #region タイムコード設定用I/F
 
         /// <summary>
-        /// カメラ内蔵時刻を現在時刻に設定する#02710対応
+        /// カメラ内蔵時刻を現在時刻に設定する
         /// </summary>
         /// <returns>タイムコード設定処理の結果</returns>
         public async Task<bool> SetCurrentTimeOnCamera()
@@ -685,7 +685,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
         }
 
         /// <summary>
-        /// 動作中のタスクを中断する#02710対応
+        /// 動作中のタスクを中断する
         /// </summary>
         public void CancelSetCurrentTimeOnCamera()
         {
@@ -696,7 +696,7 @@ namespace DORDARIO.CyveLio.CyveLioViewer.CameraLink
         }
 
         /// <summary>
-        /// カメラ側の時刻設定更新処理#02710対応
+        /// カメラ側の時刻設定更新処理
         /// </summary>
         /// <returns>時刻設定更新処理の結果</returns>
         private async Task<CBInfo.CBStatus> DoTimeSync()
