@@ -19,7 +19,7 @@ namespace CyveLioViewer.Tests
         [Fact]
         public async Task AccessPoint_RegistersPicturesAndMovie_SecondRunNoData_NoCameraConnectFailed()
         {
-            var card = Card(Jpg("CIMG0001.JPG", Day), Jpg("CIMG0002.JPG", Day.AddMinutes(1), 1), ("CIMG0003.MOV", TestFiles.Mov("DZ-S50", Day.AddMinutes(2)), Day.AddMinutes(2)));
+            var card = Card(Jpg("CIMG0001.JPG", Day), Jpg("CIMG0002.JPG", Day.AddMinutes(1), 1), ("CIMG0003.MOV", TestFiles.Mov("CV-100", Day.AddMinutes(2)), Day.AddMinutes(2)));
             StartCamera("127.0.0.1", "dordario-001", card);
             var link = NewLink();
 
@@ -80,7 +80,7 @@ namespace CyveLioViewer.Tests
             Assert.True(onCard("NEW.JPG"));
 
             // 0 days: every file, including one downloaded in the same run.
-            AddFile(card, "NEXT.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day, 50, 30), Day);
+            AddFile(card, "NEXT.JPG", TestFiles.Jpeg(TestFiles.Maker, "CV-100", Day, 50, 30), Day);
             UserSettings.Default.CameraRemovePictureAfterDownloadDays = 0;
             Assert.Equal(1, await Context.Run(link.GetImagesFromCamera));
             Assert.Empty(Directory.GetFiles(card, "*", SearchOption.AllDirectories));
@@ -118,7 +118,7 @@ namespace CyveLioViewer.Tests
             var run = Context.Run(link.GetImagesFromCameraAuto);
             await Until(() => Registered().Count == 1);
 
-            AddFile(card, "CIMG0002.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day.AddHours(1), 41, 30), Day.AddHours(1));
+            AddFile(card, "CIMG0002.JPG", TestFiles.Jpeg(TestFiles.Maker, "CV-100", Day.AddHours(1), 41, 30), Day.AddHours(1));
             await Until(() => Registered().Count == 2);
 
             // The camera goes away and comes back: the link reconnects, and the first session's
@@ -157,8 +157,8 @@ namespace CyveLioViewer.Tests
             Assert.Equal(CBStatus.CANCELED, await run);
 
             // With detail settings the cameras come from the Bonjour name list instead.
-            AddFile(card2, "C.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day, 42, 30), Day);
-            AddFile(card3, "D.JPG", TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", Day, 43, 30), Day);
+            AddFile(card2, "C.JPG", TestFiles.Jpeg(TestFiles.Maker, "CV-100", Day, 42, 30), Day);
+            AddFile(card3, "D.JPG", TestFiles.Jpeg(TestFiles.Maker, "CV-100", Day, 43, 30), Day);
             us.CameraUseWifiDetailSetting = us.CameraUseBonjour = true;
             us.CameraBonjourHostNameList = new List<string>() { "dordario-002", "dordario-003" };
             link = NewLink();

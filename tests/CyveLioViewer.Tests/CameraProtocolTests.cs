@@ -67,7 +67,7 @@ namespace CyveLioViewer.Tests
             Assert.True(await hc.RegistReqAsync("viewer", seed, pin, uuid));
             Assert.Equal(new[] { "viewer" }, camera.RegisteredClients);
 
-            Assert.Equal("DZ-S50", (await hc.GetCameraInfoAsync()).BodyModelName);
+            Assert.Equal("CV-100", (await hc.GetCameraInfoAsync()).BodyModelName);
             Assert.True(await hc.SetCameraModeAsync(HttpClass.CameraMode.Rec));
             Assert.Equal("Rec", camera.Mode);
             Assert.Equal(2, await hc.GetFileNumberAsync());

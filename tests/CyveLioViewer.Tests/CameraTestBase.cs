@@ -63,7 +63,7 @@ namespace CyveLioViewer.Tests
         }
 
         protected static (string, byte[], DateTime) Jpg(string name, DateTime taken, int seed = 0) =>
-            (name, TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", taken, 40 + seed, 30), taken);
+            (name, TestFiles.Jpeg(TestFiles.Maker, "CV-100", taken, 40 + seed, 30), taken);
 
         protected Camera StartCamera(string address, string hostname, string card, List<string> display = null)
         {

@@ -52,7 +52,7 @@ namespace CyveLioViewer.Tests
         public void CreateDicomData_WritesPatientImageSizeAndJpeg()
         {
             TextResources.Culture = new CultureInfo("ja-JP");
-            var jpeg = TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", DateTime.Now, 33, 21);
+            var jpeg = TestFiles.Jpeg(TestFiles.Maker, "CV-100", DateTime.Now, 33, 21);
             var dump = Dump(DicomUtils.CreateDicomData(Patient(), jpeg), out var dir);
 
             Assert.Equal("=山田^太郎=ヤマダ^タロウ", Value(dump, "(0010,0010)"));
@@ -75,7 +75,7 @@ namespace CyveLioViewer.Tests
             var info = Patient();
             info.FamilyNameKana = info.FirstNameKana = null;
             TextResources.Culture = new CultureInfo("ja-JP");
-            var jpeg = TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", DateTime.Now);
+            var jpeg = TestFiles.Jpeg(TestFiles.Maker, "CV-100", DateTime.Now);
             Assert.Equal("=山田^太郎", Value(Dump(DicomUtils.CreateDicomData(info, jpeg), out _), "(0010,0010)"));
 
             TextResources.Culture = new CultureInfo("en-US");

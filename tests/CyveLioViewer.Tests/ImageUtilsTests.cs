@@ -14,13 +14,13 @@ namespace CyveLioViewer.Tests
             var jpg = Path.Combine(dir, "CIMG0001.JPG");
             var mov = Path.Combine(dir, "CIMG0002.MOV");
             var foreign = Path.Combine(dir, "OTHER.JPG");
-            File.WriteAllBytes(jpg, TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", new DateTime(2026, 1, 2, 3, 4, 5)));
-            File.WriteAllBytes(mov, TestFiles.Mov("DZ-S50", new DateTime(2026, 1, 2)));
+            File.WriteAllBytes(jpg, TestFiles.Jpeg(TestFiles.Maker, "CV-100", new DateTime(2026, 1, 2, 3, 4, 5)));
+            File.WriteAllBytes(mov, TestFiles.Mov("CV-100", new DateTime(2026, 1, 2)));
             File.WriteAllBytes(foreign, TestFiles.Jpeg("OTHER MAKER", "X1", new DateTime(2026, 1, 2)));
 
             var reader = new ExifReader();
-            Assert.Equal("DZ-S50", reader.ReadModel(jpg));
-            Assert.Equal("DZ-S50", reader.ReadModel(mov));
+            Assert.Equal("CV-100", reader.ReadModel(jpg));
+            Assert.Equal("CV-100", reader.ReadModel(mov));
             Assert.Equal("", reader.ReadModel(foreign));
             Assert.Equal("", reader.ReadModel(Path.Combine(dir, "MISSING.JPG")));
         }
@@ -34,10 +34,10 @@ namespace CyveLioViewer.Tests
         public void GetExifInfo_ReadsJpegTagsAndSizeInEitherByteOrder(bool littleEndian)
         {
             var taken = new DateTime(2026, 5, 6, 7, 8, 9);
-            var info = ExifUtils.GetExifInfo(TestFiles.Jpeg(TestFiles.Maker, "DZ-S50", taken, 64, 48, littleEndian), ".JPG");
+            var info = ExifUtils.GetExifInfo(TestFiles.Jpeg(TestFiles.Maker, "CV-100", taken, 64, 48, littleEndian), ".JPG");
             Assert.True(info.IsJpeg);
             Assert.True(info.IsDordario);
-            Assert.Equal("DZ-S50", info.Model);
+            Assert.Equal("CV-100", info.Model);
             Assert.Equal(taken, info.DateTimeOriginal);
             Assert.Equal(new System.Drawing.Size(64, 48), info.ImageSize);
             Assert.Null(info.DoctorID);
@@ -47,7 +47,7 @@ namespace CyveLioViewer.Tests
         public void GetExifInfo_ReadsTheMovieDate()
         {
             var taken = new DateTime(2026, 5, 6, 7, 8, 9);
-            var mov = ExifUtils.GetExifInfo(TestFiles.Mov("DZ-S50", taken), ".MOV");
+            var mov = ExifUtils.GetExifInfo(TestFiles.Mov("CV-100", taken), ".MOV");
             Assert.True(mov.IsMov);
             Assert.False(mov.IsJpeg);
             Assert.Equal(taken, mov.DateTimeOriginal);
